@@ -289,7 +289,7 @@ namespace User.IxteNia
             _usbBusy = false;
             if (string.IsNullOrWhiteSpace(manual) && _allowBluetooth)
             {
-                try { candidates.AddRange(BleDevices.Candidates(refresh: false)); } catch { }
+                try { candidates.AddRange(BleDevices.Candidates(force: false)); } catch { }
             }
 
             // Automatic search: if the device's own port was found before (remembered per device), try it first.

@@ -203,7 +203,7 @@ namespace User.IxteNia
             var logoLbl = Text("Logo acesa fora do jogo", 11.5, true);
             logoLbl.VerticalAlignment = VerticalAlignment.Center;
             logoGrid.Children.Add(logoLbl);
-            var logoSw = new Switch(L.GameOnlyLogo);
+            var logoSw = new Ui.Switch(L.GameOnlyLogo);
             logoSw.Changed += delegate (bool v) { L.GameOnlyLogo = v; };
             Grid.SetColumn(logoSw, 1);
             logoGrid.Children.Add(logoSw);

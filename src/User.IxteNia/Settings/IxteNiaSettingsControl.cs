@@ -136,7 +136,7 @@ namespace User.IxteNia
                 VerticalAlignment = VerticalAlignment.Center, Child = bar };
         }
 
-        internal static Border Card(string title, UIElement content, bool accent)
+        internal static Border Card(string title, UIElement content, bool accent = false)
         {
             StackPanel head = new StackPanel { Orientation = Orientation.Horizontal };
             if (accent)
