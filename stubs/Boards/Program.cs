@@ -1,0 +1,52 @@
+// Stand-in das placas IxteNia: abre um Glow Disc (LAMP) e um Race Control (IFLAG) em
+// pseudo-terminais e mostra o que cada um recebe. Uso:
+//   IxteNiaBoards.exe [LAMP[=<linha de identidade>]] [IFLAG[=<linha>]] [-- programa args...]
+// Com "--" roda o programa e termina junto com ele; sem, até o Enter.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+
+namespace IxteNia.Boards
+{
+    public static class Program
+    {
+        public const string GlowDisc = "@IXTENIA,LAMP,PROTO=2,FW=1.5.0,HW=1,CAPS=SYNC|ANIM,MAXMA=800,ID=GD01,"
+            + "LAMPC=FF3800,LOGOC=FFFFFF,DISCB=255,LOGOB=204,FLAGS=0,LEDS=38,ANIM=0080C806195000010A00FF02FFA000FF0000";
+        public const string RaceControl = "@IXTENIA,IFLAG,PROTO=2,FW=2.1.0,HW=1,CAPS=SYNC|EXTRA|IDLE2|LIVE|PITOVER,ID=RC01,"
+            + "GEARC=DCEBFF,SPOTC=FF8C00,IDLEC=FF8A00,FONT=1,SANIM=3,IDLES=0,ROT=0,MIRROR=0";
+
+        public static int Main(string[] args)
+        {
+            int cut = Array.IndexOf(args, "--");
+            string[] mine = cut < 0 ? args : args.Take(cut).ToArray();
+            if (mine.Length == 0) mine = new[] { "LAMP", "IFLAG" };
+            var boards = new List<Board>();
+            try
+            {
+                foreach (string a in mine)
+                {
+                    int eq = a.IndexOf('=');
+                    string kind = (eq < 0 ? a : a.Substring(0, eq)).ToUpperInvariant();
+                    bool lamp = kind == "LAMP";
+                    if (!lamp && kind != "IFLAG") { Console.Error.WriteLine("placa desconhecida: " + a); return 2; }
+                    var b = new Board(lamp ? "Glow Disc" : "Race Control", eq < 0 ? (lamp ? GlowDisc : RaceControl) : a.Substring(eq + 1));
+                    boards.Add(b);
+                    Console.WriteLine("[" + b.Name + "] em " + b.Port + (b.Port.StartsWith("/dev/pts/") ? " (escolha essa porta à mão nos ajustes)" : "") + ": " + b.Identity);
+                }
+                if (cut < 0)
+                {
+                    Console.WriteLine("Enter para desligar as placas.");
+                    Console.ReadLine();
+                    return 0;
+                }
+                var p = Process.Start(new ProcessStartInfo(args[cut + 1], string.Join(" ", args.Skip(cut + 2).Select(Quote))) { UseShellExecute = false });
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+            finally { foreach (var b in boards) b.Dispose(); }
+        }
+
+        static string Quote(string s) { return s.IndexOf(' ') < 0 ? s : "\"" + s + "\""; }
+    }
+}
