@@ -565,6 +565,6 @@ namespace User.IxteNia
             return va.CompareTo(vb);
         }
 
-        static readonly string[] SceneNames = { "apagada", "cor fixa", "respirar", "onda", "arco-íris", "brasa" };
+        internal static readonly string[] SceneNames = { "apagada", "cor fixa", "respirar", "onda", "arco-íris", "brasa" };
     }
 }
