@@ -58,7 +58,9 @@ namespace User.IxteNia
             var values = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                foreach (JToken t in JToken.Parse(File.ReadAllText(file)).SelectTokens("..*"))
+                JToken root = JToken.Parse(File.ReadAllText(file));
+                var all = root as JContainer;
+                foreach (JToken t in all != null ? all.DescendantsAndSelf() : new[] { root })
                     if (t.Type == JTokenType.String) values.Add(((string)t).Trim());
             }
             catch { }
