@@ -21,7 +21,8 @@ namespace User.IxteNia
 
         static string ExePath
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(CaptureClient).Assembly.Location) ?? "", "IxteNiaAmbiCapture.exe"); }
+            // CodeBase: the folder the dll came from, even when shadow-copied (Location is the copy)
+            get { return Path.Combine(Path.GetDirectoryName(new Uri(typeof(CaptureClient).Assembly.CodeBase).LocalPath) ?? "", "IxteNiaAmbiCapture.exe"); }
         }
 
         // put the latest capture into rgb; false means "no frame this tick" with the reason in error

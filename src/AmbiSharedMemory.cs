@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Text;
 
@@ -20,9 +21,18 @@ namespace User.IxteNia
 
         AmbiShared(MemoryMappedFile mm) { _mm = mm; _v = mm.CreateViewAccessor(0, Size); }
 
+        // no Mono (Linux) o mapa com nome não passa a outro processo: lá ele fica num arquivo
+        static MemoryMappedFile Map(FileMode mode)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                return MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), "IxteNiaAmbiCapture.shm"), mode, null, Size);
+            return mode == FileMode.Open ? MemoryMappedFile.OpenExisting(Name) : MemoryMappedFile.CreateOrOpen(Name, Size);
+        }
+
         public static AmbiShared Create()
         {
-            var a = new AmbiShared(MemoryMappedFile.CreateOrOpen(Name, Size));
+            var a = new AmbiShared(Map(FileMode.OpenOrCreate));
+            a._v.WriteArray(0, new byte[Size], 0, Size);   // nada da sessão anterior (o arquivo fica)
             a._v.Write(0, Magic);
             a._v.Write(4, 1);
             return a;
@@ -32,7 +42,7 @@ namespace User.IxteNia
         {
             try
             {
-                var a = new AmbiShared(MemoryMappedFile.OpenExisting(Name));
+                var a = new AmbiShared(Map(FileMode.Open));
                 return a._v.ReadInt32(0) == Magic ? a : null;
             }
             catch { return null; }
