@@ -209,7 +209,7 @@ namespace User.IxteNia
         {   // a saída vai inteira, as duas barras emendadas; a do lado 2 vai antes quando só ela é desse lado
             byte[][] all; Snapshot(out screen, out all);
             if (all.Length == 1) { output = all[0]; return; }
-            bool swap = Settings.Side1 == 2 && Settings.Side2 != 2;
+            bool swap = Settings.Side2 == 2 && Settings.Side1 != 2;
             var first = swap ? all[1] : all[0];
             var second = swap ? all[0] : all[1];
             output = new byte[first.Length + second.Length];
@@ -361,7 +361,7 @@ namespace User.IxteNia
             var frame = new byte[zones * 3];
             if (capZones == zones) { System.Buffer.BlockCopy(full, 0, frame, 0, frame.Length); return frame; }
             if (side == SIDE_RIGHT || side == SIDE_LEFT)   // cada barra que peça a SUA metade
-                System.Buffer.BlockCopy(full, side == SIDE_RIGHT ? 0 : zones * 3, frame, 0, frame.Length);
+                System.Buffer.BlockCopy(full, side == SIDE_LEFT ? 0 : zones * 3, frame, 0, frame.Length);
             else
                 for (int z = 0; z < zones; z++)                                     // a mesma tela nos dois
                     for (int c = 0; c < 3; c++) frame[z * 3 + c] = (byte)((full[z * 6 + c] + full[z * 6 + 3 + c] + 1) / 2);
