@@ -21,7 +21,7 @@ namespace User.IxteNia
 
         AmbiShared(MemoryMappedFile mm) { _mm = mm; _v = mm.CreateViewAccessor(0, Size); }
 
-        // no Mono (Linux) o mapa com nome não passa a outro processo: lá ele fica num arquivo, novo a cada Create
+        // no Mono (Linux) o mapa com nome não passa a outro processo: lá ele fica num arquivo
         static MemoryMappedFile Map(FileMode mode)
         {
             if (Environment.OSVersion.Platform == PlatformID.Unix)
@@ -31,7 +31,8 @@ namespace User.IxteNia
 
         public static AmbiShared Create()
         {
-            var a = new AmbiShared(Map(FileMode.Create));
+            var a = new AmbiShared(Map(FileMode.OpenOrCreate));
+            a._v.WriteArray(0, new byte[Size], 0, Size);   // nada da sessão anterior (o arquivo fica)
             a._v.Write(0, Magic);
             a._v.Write(4, 1);
             return a;
