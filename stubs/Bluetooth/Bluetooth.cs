@@ -36,7 +36,7 @@ namespace Windows.Foundation.Metadata
 
 namespace Windows.Storage.Streams
 {
-    public interface IBuffer { uint Length { get; } }
+    public interface IBuffer { }
 }
 
 namespace System
@@ -55,7 +55,6 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         {
             public readonly byte[] Data;
             public ByteBuffer(byte[] data) { Data = data; }
-            public uint Length { get { return (uint)Data.Length; } }
         }
 
         public static IBuffer AsBuffer(this byte[] source) { return new ByteBuffer(source); }
@@ -102,11 +101,11 @@ namespace Windows.Devices.Enumeration
     }
 
     [Flags]
-    public enum DevicePairingKinds { None = 0, ConfirmOnly = 1, DisplayPin = 2, ProvidePin = 4, ConfirmPinMatch = 8 }
+    public enum DevicePairingKinds { ConfirmOnly = 1, DisplayPin = 2, ProvidePin = 4, ConfirmPinMatch = 8 }
 
-    public enum DevicePairingProtectionLevel { Default, None, Encryption, EncryptionAndAuthentication }
+    public enum DevicePairingProtectionLevel { None }
 
-    public enum DevicePairingResultStatus { Paired, NotReadyToPair, NotPaired, AlreadyPaired, Failed }
+    public enum DevicePairingResultStatus { Paired, AlreadyPaired, Failed }
 
     public sealed class DevicePairingResult { public DevicePairingResultStatus Status { get; internal set; } }
 
@@ -115,9 +114,9 @@ namespace Windows.Devices.Enumeration
 
 namespace Windows.Devices.Bluetooth
 {
-    public enum BluetoothCacheMode { Cached, Uncached }
+    public enum BluetoothCacheMode { Uncached }
 
-    public enum BluetoothConnectionStatus { Disconnected, Connected }
+    public enum BluetoothConnectionStatus { Disconnected }
 
     public sealed class BluetoothDeviceId { }
 
@@ -154,11 +153,11 @@ namespace Windows.Devices.Bluetooth
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
-    public enum GattCommunicationStatus { Success, Unreachable, ProtocolError, AccessDenied }
+    public enum GattCommunicationStatus { Success, Unreachable }
 
-    public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify, Indicate }
+    public enum GattClientCharacteristicConfigurationDescriptorValue { Notify }
 
-    public enum GattWriteOption { WriteWithResponse, WriteWithoutResponse }
+    public enum GattWriteOption { WriteWithResponse }
 
     public sealed class GattDeviceServicesResult
     {

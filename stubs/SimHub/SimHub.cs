@@ -25,13 +25,13 @@ namespace SimHub.Plugins
     public interface IWPFSettingsV2 { }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class PluginDescriptionAttribute : Attribute { public PluginDescriptionAttribute(string text) { Text = text; } public string Text { get; } }
+    public sealed class PluginDescriptionAttribute : Attribute { public PluginDescriptionAttribute(string text) { } }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class PluginAuthorAttribute : Attribute { public PluginAuthorAttribute(string text) { Text = text; } public string Text { get; } }
+    public sealed class PluginAuthorAttribute : Attribute { public PluginAuthorAttribute(string text) { } }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class PluginNameAttribute : Attribute { public PluginNameAttribute(string text) { Text = text; } public string Text { get; } }
+    public sealed class PluginNameAttribute : Attribute { public PluginNameAttribute(string text) { } }
 
     // As propriedades que os plugins publicam e as que o jogo entrega, pelo nome completo.
     public class PluginManager
