@@ -10,7 +10,7 @@ using Xunit;
 public class FirmwareTests : IDisposable
 {
     static readonly string Folder = Path.Combine(ProductSelection.PluginFolder(), "firmware");
-    static readonly string Settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PluginsData", "Common");
+    static readonly string Settings = Rig.Common;
 
     public FirmwareTests() { Clean(); }
     public void Dispose() { Clean(); }
@@ -26,8 +26,7 @@ public class FirmwareTests : IDisposable
     public void NoBoard_EachTabSaysConnectFirst()
     {
         var pm = new PluginManager();
-        var p = new IxteNiaPlugin { PluginManager = pm };
-        p.Init(pm);
+        var p = Rig.Start(pm);
         try
         {
             p.UpdateIFlagFirmware();

@@ -8,13 +8,6 @@ public class ProductsTests
 {
     static readonly string Products = Path.Combine(ProductSelection.PluginFolder(), ProductSelection.FileName);
 
-    static IxteNiaPlugin Start(PluginManager pm)
-    {
-        var p = new IxteNiaPlugin { PluginManager = pm };
-        p.Init(pm);
-        return p;
-    }
-
     [Fact]
     public void AProductFileSwitchesTheTabsOncePerStamp()
     {
@@ -23,13 +16,13 @@ public class ProductsTests
         try
         {
             File.WriteAllText(Products, "{ \"Lamp\": false, \"IFlag\": true, \"Ambi\": false, \"Stamp\": \"a\" }");
-            IxteNiaPlugin p = Start(pm);
+            IxteNiaPlugin p = Rig.Start(pm);
             Assert.False(p.Settings.ShowLampTab);
             Assert.True(p.Settings.ShowIFlagTab);
             p.Settings.ShowLampTab = true;   // o usuário liga de volta
             p.End(pm);
 
-            p = Start(pm);   // mesmo carimbo: a escolha do usuário fica
+            p = Rig.Start(pm);   // mesmo carimbo: a escolha do usuário fica
             Assert.True(p.Settings.ShowLampTab);
             p.End(pm);
         }
@@ -43,7 +36,7 @@ public class ProductsTests
         Directory.CreateDirectory(Rig.Common);
         string dash = Path.Combine(Rig.Common, "SerialDashPlugin.json");
         var pm = new PluginManager();
-        IxteNiaPlugin p = Start(pm);
+        IxteNiaPlugin p = Rig.Start(pm);
         try
         {
             File.WriteAllText(dash, "{ \"Devices\": [ { \"Name\": \"Painel\", \"Port\": \"COM7\" } ] }");

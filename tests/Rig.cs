@@ -24,9 +24,16 @@ public sealed class Rig : IDisposable
         Clean();
         Directory.CreateDirectory(Common);
         File.WriteAllText(Path.Combine(Common, "IxteNiaPlugin.IxteNiaSettings.json"), "{ \"ShowIFlagTab\": true, \"IFlagStartLights\": false }");
-        Plugin = new IxteNiaPlugin { PluginManager = Pm };
-        Plugin.Init(Pm);
+        Plugin = Start(Pm);
         Assert.True(DriveUntil(Out(), () => Plugin.IsConnected && Plugin.IFlagConnected, 40000), "as placas não conectaram: " + Plugin.GetStatusText());
+    }
+
+    // Como o SimHub: o PluginManager entra antes do Init.
+    public static IxteNiaPlugin Start(PluginManager pm)
+    {
+        var p = new IxteNiaPlugin { PluginManager = pm };
+        p.Init(pm);
+        return p;
     }
 
     public static void Clean()

@@ -7,7 +7,7 @@ using Xunit;
 // O plugin como o SimHub o roda: Init lê/ajusta as configurações, End as grava.
 public class StartStopTests : IDisposable
 {
-    static readonly string Dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PluginsData", "Common");
+    static readonly string Dir = Rig.Common;
     static readonly string Main = Path.Combine(Dir, "IxteNiaPlugin.IxteNiaSettings.json");
     static readonly string AmbiNew = Path.Combine(Dir, "IxteNiaPlugin.IxteNiaAmbiSettings.json");
     static readonly string AmbiOld = Path.Combine(Dir, "AmbiPlugin.IxteNiaAmbiSettings.json");
@@ -21,18 +21,11 @@ public class StartStopTests : IDisposable
         Assert.False(File.Exists(Path.Combine(ProductSelection.PluginFolder(), ProductSelection.FileName)));
     }
 
-    static IxteNiaPlugin Start(PluginManager pm)
-    {
-        var p = new IxteNiaPlugin { PluginManager = pm };
-        p.Init(pm);
-        return p;
-    }
-
     [Fact]
     public void NoSettingsFile_DefaultsPropertiesAndBothFilesOnEnd()
     {
         var pm = new PluginManager();
-        var p = Start(pm);
+        var p = Rig.Start(pm);
         Assert.True(p.Settings.ShowLampTab);
         Assert.False(p.Settings.ShowAmbiTab);
         Assert.Single(p.Settings.IFlagUnits);
@@ -51,7 +44,7 @@ public class StartStopTests : IDisposable
     {
         File.WriteAllText(AmbiOld, "{\"Zones\": 40, \"LampScene\": 4}");
         var pm = new PluginManager();
-        var p = Start(pm);
+        var p = Rig.Start(pm);
         try
         {
             Assert.True(File.Exists(AmbiNew));
@@ -69,7 +62,7 @@ public class StartStopTests : IDisposable
             + " \"IFlagPortName\": \"COM7\", \"IFlagGearR\": 400, \"IFlagSpotterG\": -5, \"LampR\": 0, \"LampG\": 0, \"LampB\": 0,"
             + " \"ShowLampTab\": false, \"ShowIFlagTab\": false, \"ShowAmbiTab\": false, \"DeveloperMode\": true}");
         var pm = new PluginManager();
-        var p = Start(pm);
+        var p = Rig.Start(pm);
         try
         {
             IxteNiaSettings s = p.Settings;
