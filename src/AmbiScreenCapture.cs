@@ -11,7 +11,7 @@ namespace User.IxteNia
     {
         AmbiShared _mem;
         Process _proc;
-        int _nextStart;
+        int _nextStart = Environment.TickCount;
         int _lastSeqAt;
         int _lastSeq = -1;
 

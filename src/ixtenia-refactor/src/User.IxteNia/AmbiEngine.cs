@@ -24,7 +24,7 @@ namespace User.IxteNia
         public string Status = "Procurando…";
         public string Label { get { return Link.Port + (Link.ViaUsb ? " · cabo USB" : " · Bluetooth"); } }
         public bool Up { get { return Link.Connected; } }
-        public volatile int FlashUntil;
+        public volatile int FlashUntil = Environment.TickCount;
 
         public AmbiBar(int slot) { Slot = slot; }
     }
@@ -406,16 +406,16 @@ namespace User.IxteNia
 
         void ScanLoop()
         {
-            int nextScan = 0;
+            int nextScan = Environment.TickCount;
             while (!_stop)
             {
-                if (_rescan) { _rescan = false; foreach (var b in _bars) b.Link.Close(); _seenBad.Clear(); _usbNotBar.Clear(); nextScan = 0; }
+                if (_rescan) { _rescan = false; foreach (var b in _bars) b.Link.Close(); _seenBad.Clear(); _usbNotBar.Clear(); nextScan = Environment.TickCount; }
                 bool anyDown = false;
                 foreach (var b in Active()) if (!b.Up) anyDown = true;
                 if (!anyDown || Environment.TickCount - nextScan < 0) { Thread.Sleep(150); continue; }
                 foreach (var b in Active()) if (!b.Up) b.Status = "Procurando a barra…";
                 string err;
-                if (ScanOnce(out err)) { nextScan = 0; continue; }
+                if (ScanOnce(out err)) { nextScan = Environment.TickCount; continue; }
                 foreach (var b in Active()) if (!b.Up) b.Status = "Não encontrada" + (err != "" ? " · " + err : "");
                 bool lastKnown = !string.IsNullOrEmpty(Settings.LastPort) || (BarCount == 2 && !string.IsNullOrEmpty(Settings.LastPort2));
                 nextScan = Environment.TickCount + (lastKnown ? 2000 : 5000);   // porta conhecida: reconexão rápida
