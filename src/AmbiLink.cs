@@ -55,6 +55,9 @@ namespace User.IxteNia
         public static List<string> UsbPorts()
         {
             var r = new List<string>();
+            // Sin la lista de dispositivos de Windows (Mono en Linux): los puertos USB-serie que lista SerialPort.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                return new List<string>(Array.FindAll(SerialPort.GetPortNames(), p => p.StartsWith("/dev/ttyUSB") || p.StartsWith("/dev/ttyACM")));
             try
             {
                 using (var searcher = new ManagementObjectSearcher(

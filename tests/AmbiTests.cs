@@ -1,4 +1,8 @@
+using System.IO;
 using System.Linq;
+using GameReaderCommon;
+using IxteNia.Boards;
+using SimHub.Plugins;
 using User.IxteNia;
 using Xunit;
 
@@ -110,5 +114,46 @@ public class AmbiTests
         Assert.Equal(new byte[] { 0xA5, 7, 300 & 0xFF, 1 }, f.Take(4).ToArray());
         Assert.Equal(rgb, f.Skip(4).Take(300).ToArray());
         Assert.Equal(0, f.Skip(1).Aggregate(0, (x, b) => x ^ b));   // seq..xor somam zero
+    }
+
+    // O plugin com o Horizon ligado e a barra de mentira num /dev/ttyUSB<n>: a procura do motor a
+    // acha, fora do jogo vai o abajur, no jogo os quadros da telemetria, e a barra confirma cada um.
+    [Fact]
+    public void Bar_FoundByTheScan_LampOutOfGame_RpmFramesInGame_AcksCounted()
+    {
+        Rig.Clean();
+        Directory.CreateDirectory(Rig.Common);
+        File.WriteAllText(Path.Combine(Rig.Common, "IxteNiaPlugin.IxteNiaSettings.json"), "{ \"ShowLampTab\": false, \"ShowIFlagTab\": false, \"ShowAmbiTab\": true }");
+        File.WriteAllText(Path.Combine(Rig.Common, "IxteNiaPlugin.IxteNiaAmbiSettings.json"), "{ \"GameMode\": 1, \"LampScene\": 4, \"TelemetryFlags\": false, \"TelemetrySpotter\": false }");
+        var pm = new PluginManager();
+        using (var bar = new Board("Horizon", Program.Horizon) { Quiet = true })
+        {
+            var p = Rig.Start(pm);
+            try
+            {
+                var outOfGame = new GameData { NewData = new StatusDataBase() };
+                Assert.True(Rig.DriveUntil(p, pm, outOfGame, () => bar.Lines().Contains("#I4"), 15000), p.Ambi.Status);
+                Assert.StartsWith("Conectado em " + bar.Port, p.Ambi.BarStatus(0));
+                Assert.Contains(bar.Lines(), l => l.StartsWith("#C"));
+                Assert.Contains("#A128", bar.Lines());
+                Assert.Contains("#V5", bar.Lines());
+
+                long acks = p.Ambi.AckOk;
+                var lit = new System.Collections.Generic.List<int>();
+                foreach (double rpm in new[] { 4000, 6000, 7500 })
+                {
+                    var inGame = new GameData { GameRunning = true, NewData = new StatusDataBase { Rpms = rpm, MaxRpm = 8000 } };
+                    int mark = bar.Lines().Count;
+                    Rig.DriveUntil(p, pm, inGame, () => false, 600);
+                    string last = Rig.Since(bar, mark, "A5 ").Last();
+                    lit.Add(last.Substring(last.IndexOf(':') + 1).Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Count(c => c != "000000"));
+                }
+                Assert.Equal(0, lit[0]);   // abaixo do início (60%): apagada
+                Assert.True(lit[1] > 0 && lit[2] > lit[1], string.Join(",", lit));
+                Assert.True(p.Ambi.AckOk > acks);
+                Assert.Equal(0, p.Ambi.AckBad);
+            }
+            finally { p.End(pm); Rig.Clean(); }
+        }
     }
 }

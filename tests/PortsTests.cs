@@ -16,7 +16,7 @@ public class PortsTests
         {
             Assert.Contains(mine.Port, Names("", true));
             Assert.True(Ports.HasCandidate("", false));
-            Assert.Equal(PortTransport.Unknown, Ports.List().Single(p => p.Name == mine.Port).Transport);   // sem a lista do Windows
+            Assert.Equal(PortTransport.UsbSerial, Ports.List().Single(p => p.Name == mine.Port).Transport);   // /dev/ttyUSB<n>: cabo USB
 
             Ports.NoteOther(bar.Port);   // a barra do Horizon segura essa
             Assert.DoesNotContain(bar.Port, Names("", true));

@@ -51,12 +51,14 @@ public sealed class Rig : IDisposable
     // Como o SimHub: DataUpdate umas 60 vezes por segundo.
     public void Drive(GameData data, int ms) { DriveUntil(data, () => false, ms); }
 
-    public bool DriveUntil(GameData data, Func<bool> done, int ms)
+    public bool DriveUntil(GameData data, Func<bool> done, int ms) { return DriveUntil(Plugin, Pm, data, done, ms); }
+
+    public static bool DriveUntil(IxteNiaPlugin plugin, PluginManager pm, GameData data, Func<bool> done, int ms)
     {
         DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
         while (DateTime.UtcNow < end)
         {
-            Plugin.DataUpdate(Pm, ref data);
+            plugin.DataUpdate(pm, ref data);
             if (done()) return true;
             Thread.Sleep(16);
         }

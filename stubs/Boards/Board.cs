@@ -1,6 +1,8 @@
 // Stand-in das placas IxteNia (um aparelho: não é o firmware delas). Cada placa abre um
 // pseudo-terminal, responde "#?" com a linha de identidade dela e mostra cada linha recebida
-// com o nome da placa; quadros repetidos são contados, não repetidos na tela.
+// com o nome da placa; quadros repetidos são contados, não repetidos na tela. A barra do
+// Horizon (identidade AMBI) também recebe os quadros binários 0xA5 seq len rgb xor e responde
+// "Z" seq estado (0 bom) a cada um.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +30,7 @@ namespace IxteNia.Boards
         [DllImport("libc")] static extern int unlink(string path);
 
         const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1;
+        const int MaxFrameBytes = 48 * 3;   // ZONES=48 da identidade da barra
         static readonly object LinkSync = new object();
         static int _nextLink;   // um nome nunca volta para outra placa no mesmo processo
 
@@ -38,6 +41,9 @@ namespace IxteNia.Boards
         volatile bool _stop;
         readonly Dictionary<string, string> _last = new Dictionary<string, string>();
         readonly Dictionary<string, int> _repeats = new Dictionary<string, int>();
+        readonly Dictionary<string, string> _shown = new Dictionary<string, string>();   // o que a tela mostra da última
+        byte[] _frame;   // quadro binário do Horizon chegando
+        int _got;
 
         public string Name { get; private set; }
         public volatile string Identity;
@@ -111,6 +117,7 @@ namespace IxteNia.Boards
                 if (n <= 0) { Thread.Sleep(50); continue; }
                 for (int i = 0; i < n; i++)
                 {
+                    if (_frame != null || (buf[i] == 0xA5 && line.Length == 0 && Identity.StartsWith("@IXTENIA,AMBI,"))) { FrameByte(buf[i]); continue; }
                     char c = (char)buf[i];
                     if (c == '\r') continue;
                     if (c != '\n') { if (line.Length < 512) line.Append(c); continue; }
@@ -120,7 +127,35 @@ namespace IxteNia.Boards
             }
         }
 
-        void Received(string text)
+        // Quadro do Horizon: 0xA5 seq len(lo hi) rgb xor. Fica nas linhas como "A5 <cores>: RRGGBB ...".
+        void FrameByte(byte b)
+        {
+            if (_frame == null) { _frame = new byte[4]; _got = 0; }
+            _frame[_got++] = b;
+            if (_got == 4)
+            {
+                int len = _frame[2] | _frame[3] << 8;
+                if (len == 0 || len % 3 != 0 || len > MaxFrameBytes) { Ack(_frame[1], 1, "A5 tamanho ruim: " + len); return; }
+                Array.Resize(ref _frame, len + 5);
+            }
+            if (_got < 5 || _got < _frame.Length) return;
+            byte x = 0;
+            for (int i = 1; i < _frame.Length - 1; i++) x ^= _frame[i];
+            if (x != _frame[_frame.Length - 1]) { Ack(_frame[1], 2, "A5 xor ruim"); return; }
+            var colors = new List<string>();
+            for (int i = 4; i < _frame.Length - 1; i += 3) colors.Add(_frame[i].ToString("X2") + _frame[i + 1].ToString("X2") + _frame[i + 2].ToString("X2"));
+            string all = "A5 " + colors.Count + ": " + string.Join(" ", colors);
+            Ack(_frame[1], 0, all, "quadro de " + colors.Count + " LEDs: " + string.Join(" ", colors.GetRange(0, Math.Min(6, colors.Count))) + (colors.Count > 6 ? " …" : ""));
+        }
+
+        void Ack(byte seq, byte status, string text, string shown = null)
+        {
+            _frame = null;
+            write(_master, new[] { (byte)'Z', seq, status }, (IntPtr)3);
+            Received(text, shown);
+        }
+
+        void Received(string text, string shown = null)
         {
             lock (_lines) _lines.Add(text);
             if (text == "#?") Answer(Identity + "\n");
@@ -129,9 +164,9 @@ namespace IxteNia.Boards
             string key = text.Length >= 3 && char.IsDigit(text[1]) ? text.Substring(0, 3) : text.Substring(0, Math.Min(2, text.Length));
             string last;
             if (_last.TryGetValue(key, out last) && last == text) { _repeats[key]++; return; }
-            if (last != null && _repeats[key] > 0) Console.WriteLine("[" + Name + "]   (" + last + " mais " + _repeats[key] + " vezes)");
-            _last[key] = text; _repeats[key] = 0;
-            Console.WriteLine("[" + Name + "] " + text);
+            if (last != null && _repeats[key] > 0) Console.WriteLine("[" + Name + "]   (" + _shown[key] + " mais " + _repeats[key] + " vezes)");
+            _last[key] = text; _shown[key] = shown ?? text; _repeats[key] = 0;
+            Console.WriteLine("[" + Name + "] " + _shown[key]);
         }
 
         void Answer(string text)

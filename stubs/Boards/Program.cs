@@ -1,6 +1,6 @@
-// Stand-in das placas IxteNia: abre um Glow Disc (LAMP) e um Race Control (IFLAG) em
-// pseudo-terminais e mostra o que cada um recebe. Uso:
-//   IxteNiaBoards.exe [LAMP[=<linha de identidade>]] [IFLAG[=<linha>]] [-- programa args...]
+// Stand-in das placas IxteNia: abre um Glow Disc (LAMP), um Race Control (IFLAG) e uma barra do
+// Horizon (AMBI) em pseudo-terminais e mostra o que cada um recebe. Uso:
+//   IxteNiaBoards.exe [LAMP[=<linha de identidade>]] [IFLAG[=<linha>]] [AMBI[=<linha>]] [-- programa args...]
 // Com "--" roda o programa e termina junto com ele; sem, até o Enter.
 using System;
 using System.Collections.Generic;
@@ -15,12 +15,14 @@ namespace IxteNia.Boards
             + "LAMPC=FF3800,LOGOC=FFFFFF,DISCB=255,LOGOB=204,FLAGS=0,LEDS=38,ANIM=0080C806195000010A00FF02FFA000FF0000";
         public const string RaceControl = "@IXTENIA,IFLAG,PROTO=2,FW=2.1.0,HW=1,CAPS=SYNC|EXTRA|IDLE2|LIVE|PITOVER,ID=RC01,"
             + "GEARC=DCEBFF,SPOTC=FF8C00,IDLEC=FF8A00,FONT=1,SANIM=3,IDLES=0,ROT=0,MIRROR=0";
+        public const string Horizon = "@IXTENIA,AMBI,PROTO=1,FW=1.2.0,HW=1,ID=HZ01,LEDS=36,ZONES=48,LAMP=1";
 
         public static int Main(string[] args)
         {
             int cut = Array.IndexOf(args, "--");
             string[] mine = cut < 0 ? args : args.Take(cut).ToArray();
-            if (mine.Length == 0) mine = new[] { "LAMP", "IFLAG" };
+            if (mine.Length == 0) mine = new[] { "LAMP", "IFLAG", "AMBI" };
+            var kinds = new Dictionary<string, string[]> { { "LAMP", new[] { "Glow Disc", GlowDisc } }, { "IFLAG", new[] { "Race Control", RaceControl } }, { "AMBI", new[] { "Horizon", Horizon } } };
             var boards = new List<Board>();
             try
             {
@@ -28,9 +30,8 @@ namespace IxteNia.Boards
                 {
                     int eq = a.IndexOf('=');
                     string kind = (eq < 0 ? a : a.Substring(0, eq)).ToUpperInvariant();
-                    bool lamp = kind == "LAMP";
-                    if (!lamp && kind != "IFLAG") { Console.Error.WriteLine("placa desconhecida: " + a); return 2; }
-                    var b = new Board(lamp ? "Glow Disc" : "Race Control", eq < 0 ? (lamp ? GlowDisc : RaceControl) : a.Substring(eq + 1));
+                    if (!kinds.ContainsKey(kind)) { Console.Error.WriteLine("placa desconhecida: " + a); return 2; }
+                    var b = new Board(kinds[kind][0], eq < 0 ? kinds[kind][1] : a.Substring(eq + 1));
                     boards.Add(b);
                     Console.WriteLine("[" + b.Name + "] em " + b.Port + (b.Port.StartsWith("/dev/pts/") ? " (escolha essa porta à mão nos ajustes)" : "") + ": " + b.Identity);
                 }
