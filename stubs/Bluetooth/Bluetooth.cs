@@ -2,8 +2,15 @@
 // servido aqui: só os tipos e membros que BleDevices.cs e BlePort.cs chamam. Faz o papel de um
 // computador sem adaptador Bluetooth LE: nenhum aparelho é achado (FindAllAsync não lista nada,
 // FromIdAsync dá null), então BlePort.Open falha com a mensagem dele.
+// Com a variável de ambiente IXTENIA_BLE_PORT apontando uma porta serial (o pty de uma placa de
+// mentira), o computador tem um aparelho Bluetooth LE pareado, "IxteNia Glow Disc": o serviço
+// FFE0 dele tem a característica FFE1, cada WriteValueAsync vai para essa porta e o que a porta
+// responde volta em notificações ValueChanged de até 20 bytes (como um HM-10).
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -71,33 +78,55 @@ namespace Windows.Devices.Enumeration
         public string Name { get; private set; }
         public DeviceInformationPairing Pairing { get; private set; }
 
-        // Sem adaptador: a lista vem sempre vazia.
+        // O aparelho de IXTENIA_BLE_PORT, quando existe.
+        internal static DeviceInformation StandIn()
+        {
+            return BluetoothLEDevice.StandInPort == null ? null
+                : new DeviceInformation { Id = BluetoothLEDevice.StandInId, Name = "IxteNia Glow Disc", Pairing = new DeviceInformationPairing() };
+        }
+
+        // Sem adaptador a lista vem vazia; com o aparelho de mentira, ele está na lista dos LE pareados (e não na do clássico).
         public static IAsyncOperation<DeviceInformationCollection> FindAllAsync(string aqsFilter)
-        { return new Done<DeviceInformationCollection>(new DeviceInformationCollection()); }
+        {
+            var all = new DeviceInformationCollection();
+            DeviceInformation d = StandIn();
+            if (d != null && d.Pairing.IsPaired && aqsFilter == BluetoothLEDevice.GetDeviceSelectorFromPairingState(true)) all.Add(d);
+            return new Done<DeviceInformationCollection>(all);
+        }
     }
 
     public sealed class DeviceInformationCollection : List<DeviceInformation> { }
 
     public sealed class DeviceInformationPairing
     {
-        public bool IsPaired { get; private set; }
-        public DeviceInformationCustomPairing Custom { get; private set; }
-        public IAsyncOperation<DeviceUnpairingResult> UnpairAsync() { return new Done<DeviceUnpairingResult>(new DeviceUnpairingResult()); }
+        internal static volatile bool Paired = true;   // o pareamento do aparelho de mentira é do computador
+
+        public bool IsPaired { get { return Paired; } }
+        public DeviceInformationCustomPairing Custom { get; private set; } = new DeviceInformationCustomPairing();
+        public IAsyncOperation<DeviceUnpairingResult> UnpairAsync() { Paired = false; return new Done<DeviceUnpairingResult>(new DeviceUnpairingResult()); }
     }
 
     public sealed class DeviceInformationCustomPairing
     {
         public event TypedEventHandler<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs> PairingRequested;
 
+        // Pareia quando quem pediu aceita a confirmação.
         public IAsyncOperation<DevicePairingResult> PairAsync(DevicePairingKinds pairingKindsSupported, DevicePairingProtectionLevel minProtectionLevel)
-        { return new Done<DevicePairingResult>(new DevicePairingResult { Status = DevicePairingResultStatus.Failed }); }
+        {
+            if (DeviceInformationPairing.Paired) return new Done<DevicePairingResult>(new DevicePairingResult { Status = DevicePairingResultStatus.AlreadyPaired });
+            var request = new DevicePairingRequestedEventArgs { PairingKind = DevicePairingKinds.ConfirmOnly };
+            if (PairingRequested != null && (pairingKindsSupported & DevicePairingKinds.ConfirmOnly) != 0) PairingRequested(this, request);
+            DeviceInformationPairing.Paired = request.Accepted;
+            return new Done<DevicePairingResult>(new DevicePairingResult { Status = request.Accepted ? DevicePairingResultStatus.Paired : DevicePairingResultStatus.Failed });
+        }
     }
 
     public sealed class DevicePairingRequestedEventArgs
     {
-        public DevicePairingKinds PairingKind { get; private set; }
-        public void Accept() { }
-        public void Accept(string pin) { }
+        internal bool Accepted;
+        public DevicePairingKinds PairingKind { get; internal set; }
+        public void Accept() { Accepted = true; }
+        public void Accept(string pin) { Accepted = true; }
     }
 
     [Flags]
@@ -116,7 +145,7 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothCacheMode { Uncached }
 
-    public enum BluetoothConnectionStatus { Disconnected }
+    public enum BluetoothConnectionStatus { Disconnected, Connected }
 
     public sealed class BluetoothDeviceId { }
 
@@ -132,22 +161,72 @@ namespace Windows.Devices.Bluetooth
 
     public sealed class BluetoothLEDevice : IDisposable
     {
+        internal const string StandInId = "BluetoothLE#BluetoothLE00:1a:7d:da:71:13-d0:39:72:a1:b2:c3";
+        internal static string StandInPort { get { string p = Environment.GetEnvironmentVariable("IXTENIA_BLE_PORT"); return string.IsNullOrEmpty(p) ? null : p; } }
+
+        private SerialPort _port;      // o lado serial do aparelho (a placa), aberto na primeira conversa
+        private bool _disposed;
+
         public DeviceInformation DeviceInformation { get; private set; }
         public BluetoothDeviceId BluetoothDeviceId { get; private set; }
-        public BluetoothConnectionStatus ConnectionStatus { get; private set; }
+        public BluetoothConnectionStatus ConnectionStatus { get { return _port != null && _port.IsOpen ? BluetoothConnectionStatus.Connected : BluetoothConnectionStatus.Disconnected; } }
         public event TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
 
         public static string GetDeviceSelectorFromPairingState(bool pairingState) { return "BluetoothLE:" + pairingState; }
 
-        // Sem adaptador: nenhum aparelho abre.
-        public static IAsyncOperation<BluetoothLEDevice> FromIdAsync(string deviceId) { return new Done<BluetoothLEDevice>(null); }
+        // Sem adaptador nenhum aparelho abre; com o de mentira, só ele.
+        public static IAsyncOperation<BluetoothLEDevice> FromIdAsync(string deviceId)
+        {
+            DeviceInformation d = DeviceInformation.StandIn();
+            return new Done<BluetoothLEDevice>(d != null && deviceId == d.Id ? new BluetoothLEDevice { DeviceInformation = d, BluetoothDeviceId = new BluetoothDeviceId() } : null);
+        }
 
         public IAsyncOperation<GattDeviceServicesResult> GetGattServicesAsync(BluetoothCacheMode cacheMode)
-        { return new Done<GattDeviceServicesResult>(new GattDeviceServicesResult()); }
+        { return new Done<GattDeviceServicesResult>(new GattDeviceServicesResult(new GattDeviceService(this))); }
 
         public void RequestPreferredConnectionParameters(BluetoothLEPreferredConnectionParameters parameters) { }
 
-        public void Dispose() { }
+        // A porta da placa; as respostas dela viram notificações para quem pediu.
+        internal SerialPort Port(Action<byte[]> notify)
+        {
+            lock (this)
+            {
+                if (_disposed) throw new ObjectDisposedException("BluetoothLEDevice");
+                if (_port != null) return _port;
+                var sp = new SerialPort(StandInPort, 9600) { ReadTimeout = 100 };
+                sp.Open();
+                _port = sp;
+                new Thread(() => ReadLoop(sp, notify)) { IsBackground = true, Name = "Bluetooth LE" }.Start();
+                return sp;
+            }
+        }
+
+        private void ReadLoop(SerialPort sp, Action<byte[]> notify)
+        {
+            var buf = new byte[20];   // uma notificação leva até 20 bytes
+            while (sp.IsOpen)
+            {
+                int n;
+                try { n = sp.Read(buf, 0, buf.Length); }
+                catch (TimeoutException) { continue; }
+                catch { break; }
+                var value = new byte[n];
+                Buffer.BlockCopy(buf, 0, value, 0, n);
+                notify(value);
+            }
+            // A placa sumiu: o aparelho desconecta e avisa.
+            lock (this) { if (_port != sp) return; _port = null; }
+            try { sp.Close(); } catch { }
+            var handler = ConnectionStatusChanged;
+            if (handler != null) handler(this, null);
+        }
+
+        public void Dispose()
+        {
+            SerialPort sp;
+            lock (this) { sp = _port; _port = null; _disposed = true; }
+            try { if (sp != null) sp.Close(); } catch { }
+        }
     }
 }
 
@@ -161,44 +240,74 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattDeviceServicesResult
     {
-        public GattCommunicationStatus Status { get; private set; } = GattCommunicationStatus.Unreachable;
-        public IReadOnlyList<GattDeviceService> Services { get; private set; } = new GattDeviceService[0];
+        public GattCommunicationStatus Status { get; private set; }
+        public IReadOnlyList<GattDeviceService> Services { get; private set; }
+        internal GattDeviceServicesResult(params GattDeviceService[] services) { Status = GattCommunicationStatus.Success; Services = services; }
     }
 
     public sealed class GattCharacteristicsResult
     {
-        public GattCommunicationStatus Status { get; private set; } = GattCommunicationStatus.Unreachable;
-        public IReadOnlyList<GattCharacteristic> Characteristics { get; private set; } = new GattCharacteristic[0];
+        public GattCommunicationStatus Status { get; private set; }
+        public IReadOnlyList<GattCharacteristic> Characteristics { get; private set; }
+        internal GattCharacteristicsResult(params GattCharacteristic[] characteristics) { Status = GattCommunicationStatus.Success; Characteristics = characteristics; }
     }
 
+    // O serviço FFE0 do aparelho, com a característica de dados FFE1.
     public sealed class GattDeviceService : IDisposable
     {
+        private static readonly Guid Ffe0 = new Guid("0000ffe0-0000-1000-8000-00805f9b34fb");
+        private static readonly Guid Ffe1 = new Guid("0000ffe1-0000-1000-8000-00805f9b34fb");
+        private readonly BluetoothLEDevice _dev;
+
+        internal GattDeviceService(BluetoothLEDevice dev) { _dev = dev; Uuid = Ffe0; }
+
         public Guid Uuid { get; private set; }
         public IAsyncOperation<GattCharacteristicsResult> GetCharacteristicsForUuidAsync(Guid characteristicUuid, BluetoothCacheMode cacheMode)
-        { return new Done<GattCharacteristicsResult>(new GattCharacteristicsResult()); }
+        { return new Done<GattCharacteristicsResult>(characteristicUuid == Ffe1 ? new GattCharacteristicsResult(new GattCharacteristic(_dev)) : new GattCharacteristicsResult()); }
         public void Dispose() { }
     }
 
     public sealed class GattValueChangedEventArgs
     {
-        public IBuffer CharacteristicValue { get; private set; }
+        public IBuffer CharacteristicValue { get; internal set; }
     }
 
     public sealed class GattCharacteristic
     {
+        private readonly BluetoothLEDevice _dev;
+        internal GattCharacteristic(BluetoothLEDevice dev) { _dev = dev; }
+
         public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> ValueChanged;
 
+        private void Notify(byte[] value)
+        {
+            var handler = ValueChanged;
+            if (handler != null) handler(this, new GattValueChangedEventArgs { CharacteristicValue = value.AsBuffer() });
+        }
+
+        // Ligar as notificações conecta o aparelho (abre a porta da placa).
         public IAsyncOperation<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue clientCharacteristicConfigurationDescriptorValue)
-        { return new Done<GattCommunicationStatus>(GattCommunicationStatus.Unreachable); }
+        {
+            try { _dev.Port(Notify); return new Done<GattCommunicationStatus>(GattCommunicationStatus.Success); }
+            catch { return new Done<GattCommunicationStatus>(GattCommunicationStatus.Unreachable); }
+        }
 
         public IAsyncOperation<GattCommunicationStatus> WriteValueAsync(IBuffer value, GattWriteOption writeOption)
-        { return new Done<GattCommunicationStatus>(GattCommunicationStatus.Unreachable); }
+        {
+            try
+            {
+                byte[] data = value.ToArray();
+                _dev.Port(Notify).Write(data, 0, data.Length);
+                return new Done<GattCommunicationStatus>(GattCommunicationStatus.Success);
+            }
+            catch { return new Done<GattCommunicationStatus>(GattCommunicationStatus.Unreachable); }
+        }
     }
 
     public sealed class GattSession : IDisposable
     {
         public bool MaintainConnection { get; set; }
-        public static IAsyncOperation<GattSession> FromDeviceIdAsync(BluetoothDeviceId deviceId) { return new Done<GattSession>(null); }
+        public static IAsyncOperation<GattSession> FromDeviceIdAsync(BluetoothDeviceId deviceId) { return new Done<GattSession>(deviceId != null ? new GattSession() : null); }
         public void Dispose() { }
     }
 }

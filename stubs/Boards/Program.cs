@@ -1,6 +1,8 @@
 // Stand-in das placas IxteNia: abre um Glow Disc (LAMP), um Race Control (IFLAG) e uma barra do
 // Horizon (AMBI) em pseudo-terminais e mostra o que cada um recebe. Uso:
-//   IxteNiaBoards.exe [LAMP[=<linha de identidade>]] [IFLAG[=<linha>]] [AMBI[=<linha>]] [-- programa args...]
+//   IxteNiaBoards.exe [LAMP[=<linha de identidade>]] [IFLAG[=<linha>]] [AMBI[=<linha>]] [BLE[=<linha>]] [-- programa args...]
+// BLE é um Glow Disc só pelo Bluetooth LE: o pty dele não vira /dev/ttyUSB<n> e vai para o
+// programa em IXTENIA_BLE_PORT (o stand-in do Bluetooth LE o mostra como aparelho pareado).
 // Com "--" roda o programa e termina junto com ele; sem, até o Enter.
 using System;
 using System.Collections.Generic;
@@ -22,7 +24,8 @@ namespace IxteNia.Boards
             int cut = Array.IndexOf(args, "--");
             string[] mine = cut < 0 ? args : args.Take(cut).ToArray();
             if (mine.Length == 0) mine = new[] { "LAMP", "IFLAG", "AMBI" };
-            var kinds = new Dictionary<string, string[]> { { "LAMP", new[] { "Glow Disc", GlowDisc } }, { "IFLAG", new[] { "Race Control", RaceControl } }, { "AMBI", new[] { "Horizon", Horizon } } };
+            var kinds = new Dictionary<string, string[]> { { "LAMP", new[] { "Glow Disc", GlowDisc } }, { "IFLAG", new[] { "Race Control", RaceControl } }, { "AMBI", new[] { "Horizon", Horizon } }, { "BLE", new[] { "Glow Disc BLE", GlowDisc } } };
+            string blePort = null;
             var boards = new List<Board>();
             try
             {
@@ -31,9 +34,10 @@ namespace IxteNia.Boards
                     int eq = a.IndexOf('=');
                     string kind = (eq < 0 ? a : a.Substring(0, eq)).ToUpperInvariant();
                     if (!kinds.ContainsKey(kind)) { Console.Error.WriteLine("placa desconhecida: " + a); return 2; }
-                    var b = new Board(kinds[kind][0], eq < 0 ? kinds[kind][1] : a.Substring(eq + 1));
+                    var b = new Board(kinds[kind][0], eq < 0 ? kinds[kind][1] : a.Substring(eq + 1), kind != "BLE");
                     boards.Add(b);
-                    Console.WriteLine("[" + b.Name + "] em " + b.Port + (b.Port.StartsWith("/dev/pts/") ? " (escolha essa porta à mão nos ajustes)" : "") + ": " + b.Identity);
+                    if (kind == "BLE") blePort = b.Port;
+                    Console.WriteLine("[" + b.Name + "] em " + b.Port + (kind == "BLE" ? " (IXTENIA_BLE_PORT: só pelo Bluetooth LE)" : b.Port.StartsWith("/dev/pts/") ? " (escolha essa porta à mão nos ajustes)" : "") + ": " + b.Identity);
                 }
                 if (cut < 0)
                 {
@@ -41,7 +45,9 @@ namespace IxteNia.Boards
                     Console.ReadLine();
                     return 0;
                 }
-                var p = Process.Start(new ProcessStartInfo(args[cut + 1], string.Join(" ", args.Skip(cut + 2).Select(Quote))) { UseShellExecute = false });
+                var start = new ProcessStartInfo(args[cut + 1], string.Join(" ", args.Skip(cut + 2).Select(Quote))) { UseShellExecute = false };
+                if (blePort != null) start.EnvironmentVariables["IXTENIA_BLE_PORT"] = blePort;
+                var p = Process.Start(start);
                 p.WaitForExit();
                 return p.ExitCode;
             }
