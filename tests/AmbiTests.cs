@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GameReaderCommon;
@@ -139,14 +141,14 @@ public class AmbiTests
                 Assert.Contains("#V5", bar.Lines());
 
                 long acks = p.Ambi.AckOk;
-                var lit = new System.Collections.Generic.List<int>();
+                var lit = new List<int>();
                 foreach (double rpm in new[] { 4000, 6000, 7500 })
                 {
                     var inGame = new GameData { GameRunning = true, NewData = new StatusDataBase { Rpms = rpm, MaxRpm = 8000 } };
                     int mark = bar.Lines().Count;
                     Rig.DriveUntil(p, pm, inGame, () => false, 600);
                     string last = Rig.Since(bar, mark, "A5 ").Last();
-                    lit.Add(last.Substring(last.IndexOf(':') + 1).Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Count(c => c != "000000"));
+                    lit.Add(last.Substring(last.IndexOf(':') + 1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Count(c => c != "000000"));
                 }
                 Assert.Equal(0, lit[0]);   // abaixo do início (60%): apagada
                 Assert.True(lit[1] > 0 && lit[2] > lit[1], string.Join(",", lit));
