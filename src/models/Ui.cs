@@ -555,10 +555,10 @@ namespace User.IxteNia
                     if (_syncing) return;
                     UpdateSatTrack();
                     _pending = Ui.FromHueSat(_hue.Value, _sat.Value);
-                    Mark(_pending);
-                    _preview(_pending);
                     _debounce.Stop();
                     _debounce.Start();
+                    Mark(_pending);
+                    _preview(_pending);
                 };
                 _hue.ValueChanged += onSlide;
                 _sat.ValueChanged += onSlide;
