@@ -22,7 +22,7 @@ namespace User.IxteNia {
     /// A leitura chega em NOTIFICAÇÃO; a escrita vai com resposta, em pacotes de até
     /// 20 bytes, por uma fila atendida por uma thread própria.
     /// </summary>
-    public sealed partial class BlePort : ILinkPort, IDisposable {
+    public sealed class BlePort : ILinkPort, IDisposable {
         // O serviço das placas de Bluetooth-serial baratas (HM-10 e clones): FFE0/FFE1.
         public static readonly Guid ServiceUuid = new Guid("0000ffe0-0000-1000-8000-00805f9b34fb");
         public static readonly Guid CharUuid = new Guid("0000ffe1-0000-1000-8000-00805f9b34fb");
@@ -241,5 +241,21 @@ namespace User.IxteNia {
 
         public void DiscardInBuffer() { byte b; while (_rx.TryTake(out b)) { } }
         public void Close() { Dispose(); }
+
+        // Fecha tudo o que o Open abriu.
+        public void Dispose() {
+            _open = false;
+            lock (_txSync) { _txQueue.Clear(); Monitor.PulseAll(_txSync); }
+            var tx = _tx;
+            _tx = null;
+            try { if (tx != null && tx != Thread.CurrentThread) tx.Join(WriteTimeout); } catch { }
+            try { if (_ch != null) _ch.ValueChanged -= OnValue; } catch { }
+            try { if (_dev != null) _dev.ConnectionStatusChanged -= OnStatus; } catch { }
+            try { if (_session != null) _session.Dispose(); } catch { }
+            try { if (_svc != null) _svc.Dispose(); } catch { }
+            try { if (_dev != null) _dev.Dispose(); } catch { }
+            _ch = null; _session = null; _svc = null; _dev = null;
+            if (CloseReason.Length == 0) CloseReason = "fechado pelo plugin";
+        }
     }
 }
