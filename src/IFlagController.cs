@@ -68,8 +68,7 @@ namespace User.IxteNia
                 return;
             }
 
-            bool connected = IsConnected;
-            if (!connected)
+            if (!IsConnected)
             {
                 _configSent = false;
                 _adopted = false;
@@ -86,8 +85,8 @@ namespace User.IxteNia
                 SendConfig();
             }
 
-            DateTime nowTicks = DateTime.UtcNow;
-            bool manualOverride = nowTicks < _manualUntil;
+            DateTime now = DateTime.UtcNow;
+            bool manualOverride = now < _manualUntil;
             IFlagState state = manualOverride ? _manual : _feed.Build(_unit, SupportsExtra);
             if (state.Screen == IFlagScreen.Pit && !HasCap("PITOVER"))
             {
@@ -98,7 +97,7 @@ namespace User.IxteNia
             // mostra a tela de largada no lugar do estado da feed.
             if (!manualOverride && _s.IFlagStartLights && SupportsIdle2 && _feed.Running)
             {
-                double sinceStart = (nowTicks - _feed.StartAt).TotalSeconds;
+                double sinceStart = (now - _feed.StartAt).TotalSeconds;
                 if (sinceStart < StartSeconds)
                 {
                     state = new IFlagState(IFlagScreen.Start, 0);
@@ -113,7 +112,7 @@ namespace User.IxteNia
             {
                 if (_idleSince == DateTime.MinValue)
                 {
-                    _idleSince = nowTicks;
+                    _idleSince = now;
                 }
             }
             else
@@ -123,15 +122,15 @@ namespace User.IxteNia
 
             if (IsConnected && SupportsIdle2)
             {
-                IdleExtras(nowTicks, manualOverride && _manual.Screen == IFlagScreen.Idle);
+                IdleExtras(now, manualOverride && _manual.Screen == IFlagScreen.Idle);
             }
 
             int interval = Math.Max(10, _s.IFlagSendIntervalMs);
-            if ((nowTicks - _lastSend).TotalMilliseconds < interval)
+            if ((now - _lastSend).TotalMilliseconds < interval)
             {
                 return;
             }
-            _lastSend = nowTicks;
+            _lastSend = now;
 
             Send(state);
         }

@@ -97,15 +97,14 @@ namespace User.IxteNia
                 Rpm = 0;
                 PitLimiter = false; PitOver = false;
             }
-            int laf = IFlagReader.LapsAfterThis(pm);
-            if (laf == 1 && _lapsAfterThis != 1)
+            int lapsAfterThis = IFlagReader.LapsAfterThis(pm);
+            if (lapsAfterThis == 1 && _lapsAfterThis != 1)
                 _penultimateUntil = now.AddSeconds(PenultimateSeconds);
-            _lapsAfterThis = laf;
+            _lapsAfterThis = lapsAfterThis;
             Flag = _s.IFlagFlagsEnabled ? IFlagReader.ReadFlag(pm, newData) : IFlagKind.None;
             Gear = _gearFilter.Apply(_s.IFlagGearEnabled ? IFlagReader.ReadGear(pm, newData) : -1, now, _s.IFlagNeutralHoldMs);
-            int s;
-            int lv;
-            s = 0; lv = 0;
+            int s = 0;
+            int lv = 0;
             if (_s.IFlagSpotterEnabled) s = IFlagReader.ReadSpotter(pm, newData, out lv);
             if (s != 0)
             {

@@ -332,8 +332,7 @@ namespace User.IxteNia
             }
             try
             {
-                object value = found.GetValue(data, null);
-                return value;
+                return found.GetValue(data, null);
             }
             catch
             {

@@ -28,9 +28,9 @@ namespace User.IxteNia
         }
         public static int Mix(int a, int b, double t)
         {
-            int r = (int)Math.Round((((a >> 16) & 0xFF)) + ((((b >> 16) & 0xFF)) - (((a >> 16) & 0xFF))) * t);
-            int g = (int)Math.Round((((a >> 8) & 0xFF)) + ((((b >> 8) & 0xFF)) - (((a >> 8) & 0xFF))) * t);
-            int bl = (int)Math.Round(((a & 0xFF)) + (((b & 0xFF)) - ((a & 0xFF))) * t);
+            int r = (int)Math.Round(((a >> 16) & 0xFF) + (((b >> 16) & 0xFF) - ((a >> 16) & 0xFF)) * t);
+            int g = (int)Math.Round(((a >> 8) & 0xFF) + (((b >> 8) & 0xFF) - ((a >> 8) & 0xFF)) * t);
+            int bl = (int)Math.Round((a & 0xFF) + ((b & 0xFF) - (a & 0xFF)) * t);
             return Clamp(r) << 16 | Clamp(g) << 8 | Clamp(bl);
         }
         // 0..1 brightness for the idle wheel sweep.
