@@ -89,21 +89,6 @@ namespace IxteNia.Boards
         /// <summary>Todas as linhas recebidas até agora.</summary>
         public List<string> Lines() { lock (_lines) return new List<string>(_lines); }
 
-        /// <summary>Espera uma linha recebida que satisfaça o teste; null quando o tempo acaba.</summary>
-        public string WaitFor(Func<string, bool> match, int timeoutMs)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            int from = 0;
-            while (true)
-            {
-                List<string> all = Lines();
-                for (int i = from; i < all.Count; i++) if (match(all[i])) return all[i];
-                from = all.Count;
-                if (DateTime.UtcNow > end) return null;
-                Thread.Sleep(20);
-            }
-        }
-
         void ReadLoop()
         {
             var buf = new byte[512];
