@@ -223,17 +223,17 @@ namespace User.IxteNia
                     AddSweepTest();
                     break;
                 case 1:
-                    AddTest("Verde", IFlagScreen.Flag, 1, null);
-                    AddTest("Amarela", IFlagScreen.Flag, 2, null);
-                    AddTest("Azul", IFlagScreen.Flag, 3, null);
-                    AddTest("Branca", IFlagScreen.Flag, 4, null);
-                    AddTest("Vermelha", IFlagScreen.Flag, 5, null);
-                    AddTest("Quadriculada", IFlagScreen.Flag, 6, null);
-                    AddTest("Preta", IFlagScreen.Flag, 7, null);
-                    AddTest("Detritos", IFlagScreen.Flag, 14, null);
-                    AddTest("Agitada dupla", IFlagScreen.Flag, 16, null);
-                    AddTest("Safety car", IFlagScreen.Flag, 17, null);
-                    AddTest("Penúltima volta", IFlagScreen.Flag, 18, null);
+                    AddTest("Verde", IFlagScreen.Flag, (int)IFlagKind.Green, null);
+                    AddTest("Amarela", IFlagScreen.Flag, (int)IFlagKind.Yellow, null);
+                    AddTest("Azul", IFlagScreen.Flag, (int)IFlagKind.Blue, null);
+                    AddTest("Branca", IFlagScreen.Flag, (int)IFlagKind.White, null);
+                    AddTest("Vermelha", IFlagScreen.Flag, (int)IFlagKind.Red, null);
+                    AddTest("Quadriculada", IFlagScreen.Flag, (int)IFlagKind.Checkered, null);
+                    AddTest("Preta", IFlagScreen.Flag, (int)IFlagKind.Black, null);
+                    AddTest("Detritos", IFlagScreen.Flag, (int)IFlagKind.RedYellow, null);
+                    AddTest("Agitada dupla", IFlagScreen.Flag, (int)IFlagKind.DoubleYellow, null);
+                    AddTest("Safety car", IFlagScreen.Flag, (int)IFlagKind.SafetyCar, null);
+                    AddTest("Penúltima volta", IFlagScreen.Flag, (int)IFlagKind.PenultimateLap, null);
                     break;
                 case 2:
                     AddTest("←", IFlagScreen.Spotter, 33, "spotter à esquerda");
@@ -377,7 +377,7 @@ namespace User.IxteNia
             // As fontes: uma prévia de cada, com o nome em baixo. Passando o mouse a
             // prévia grande mostra a marcha 4 nela; clicando, a escolha vale.
             var row = new WrapPanel();
-            for (int font = 0; font < 6; font++)
+            for (int font = 0; font < GearFonts.Count; font++)
             {
                 var tag = font;
                 var mini = new Ui.Led8x8(58);
@@ -888,21 +888,21 @@ namespace User.IxteNia
             Func<UIElement, UIElement> val = e => new Border { Margin = new Thickness(0, 0, 0, 10), Child = e };
 
             var status = Ui.Text("", 12);
-            var left = new Grid();
-            left.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            left.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var statusRow = new Grid();
+            statusRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            statusRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             Grid.SetColumn(status, 0);
-            left.Children.Add(status);
+            statusRow.Children.Add(status);
             if (S.IFlagUnits.Count > 1)
             {
                 var rm = IxteNiaSettingsControl.FlatButton("Remover", () => { _plugin.IFlagRemoveUnit(unit); RebuildUnits(); });
                 Grid.SetColumn(rm, 1);
-                left.Children.Add(rm);
+                statusRow.Children.Add(rm);
             }
 
             var title = Ui.Text("Race Control " + index, 13.5, true);
             title.Margin = new Thickness(0, 0, 0, 12);
-            add(title, val(left));
+            add(title, val(statusRow));
 
             add(key("Spotter"), val(new Ui.Segmented(new[] { "Nenhum", "Esquerda", "Direita", "Os dois" }, unit.SpotterSide, i => _plugin.IFlagSetSpotterSide(unit, i))));
             add(key("Giro"), val(new Ui.Segmented(new[] { "0°", "90°", "180°", "270°" }, unit.Rotate, i => _plugin.IFlagSetOrientation(unit, i, unit.Mirror))));
@@ -984,8 +984,8 @@ namespace User.IxteNia
             _fwLine = new TextBlock { Foreground = IxteNiaSettingsControl.Txt2Br, FontFamily = new FontFamily("Consolas"), FontSize = 11.5, TextWrapping = TextWrapping.Wrap };
             stack.Children.Add(_fwLine);
 
-            string avrdude;
-            bool ready = FirmwareUpdater.IsAvailable(out avrdude);
+            string why;
+            bool ready = FirmwareUpdater.IsAvailable(out why);
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
             actions.Children.Add(IxteNiaSettingsControl.FlatButton("Atualizar firmware", () =>
             {
@@ -1000,7 +1000,7 @@ namespace User.IxteNia
                 RefreshLive();
             }));
             stack.Children.Add(actions);
-            _fwStatus = Ui.Text(ready ? "" : "Atualizador indisponível: " + avrdude, 11.5);
+            _fwStatus = Ui.Text(ready ? "" : "Atualizador indisponível: " + why, 11.5);
             _fwStatus.Margin = new Thickness(0, 8, 0, 0);
             stack.Children.Add(_fwStatus);
             stack.Children.Add(IxteNiaSettingsControl.Hint("O firmware viaja dentro do plugin. Gravar leva alguns segundos e o cabo não pode sair no meio."));

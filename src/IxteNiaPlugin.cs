@@ -259,7 +259,7 @@ namespace User.IxteNia
             Settings.DeveloperMode = false;
             if (Settings.UsbBaudRate <= 0) Settings.UsbBaudRate = 115200;
             if (Settings.BaudRate <= 0) Settings.BaudRate = 9600;
-            if (Settings.IFlagFont < 0 || Settings.IFlagFont >= 6) Settings.IFlagFont = 0;
+            if (Settings.IFlagFont < 0 || Settings.IFlagFont >= GearFonts.Count) Settings.IFlagFont = 0;
             if (Settings.IFlagBrightness <= 0) Settings.IFlagBrightness = 60;
             if (Settings.IFlagBrightness > 100) Settings.IFlagBrightness = 100;
             if (Settings.IFlagSendIntervalMs <= 0) Settings.IFlagSendIntervalMs = 33;

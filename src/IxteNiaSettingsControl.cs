@@ -646,7 +646,7 @@ namespace User.IxteNia
             else
                 SetState(_iflagState, _plugin.IFlagConnectionWord(), _plugin.IFlagConnectionWord() == "Não encontrado" ? CAlert : CText2);
             int units = S.IFlagUnits != null ? S.IFlagUnits.Count : 1;
-            int font = S.IFlagFont >= 0 && S.IFlagFont < 6 ? S.IFlagFont : 0;
+            int font = S.IFlagFont >= 0 && S.IFlagFont < GearFonts.Count ? S.IFlagFont : 0;
             _iflagSub.Text = units + (units == 1 ? " unidade" : " unidades") + " · fonte " + GearFonts.Names[font];
             IFlagLook look = new IFlagLook
             {
