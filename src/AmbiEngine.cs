@@ -74,7 +74,7 @@ namespace User.IxteNia
         AmbiBar FirstUp()
         {   // a barra do cabo USB tem preferência; senão, a primeira por Bluetooth
             AmbiBar blue = null;
-            foreach (var b in Active()) if (b.Up) { if (b.Link.ViaUsb == true) return b; if (blue == null) blue = b; }
+            foreach (var b in Active()) if (b.Up) { if (b.Link.ViaUsb) return b; if (blue == null) blue = b; }
             return blue;
         }
 
@@ -209,7 +209,7 @@ namespace User.IxteNia
         {   // a saída vai inteira, as duas barras emendadas; a do lado 2 vai antes quando só ela é desse lado
             byte[][] all; Snapshot(out screen, out all);
             if (all.Length == 1) { output = all[0]; return; }
-            bool swap = Settings.Side2 == 2 && Settings.Side1 != 2;
+            bool swap = Settings.Side2 == SIDE_LEFT && Settings.Side1 != SIDE_LEFT;
             var first = swap ? all[1] : all[0];
             var second = swap ? all[0] : all[1];
             output = new byte[first.Length + second.Length];
@@ -426,10 +426,10 @@ namespace User.IxteNia
         {
             lastError = "";
             var S = Settings;
-            bool ju = S.LinkMode != LINK_BLUETOOTH;
-            bool jb = S.LinkMode != LINK_USB;
-            var usbPorts = ju ? AmbiLink.UsbPorts() : new List<string>();
-            var outs = jb ? AmbiLink.BluetoothOutPorts() : new List<string>();
+            bool tryUsb = S.LinkMode != LINK_BLUETOOTH;
+            bool tryBluetooth = S.LinkMode != LINK_USB;
+            var usbPorts = tryUsb ? AmbiLink.UsbPorts() : new List<string>();
+            var outs = tryBluetooth ? AmbiLink.BluetoothOutPorts() : new List<string>();
             string set = string.Join(",", usbPorts); if (set != _usbSet) { _usbSet = set; _usbNotBar.Clear(); }  // trocaram as portas: cada uma vale de novo
             var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var b in _bars) if (b.Up) taken.Add(b.Link.Port);
@@ -481,8 +481,8 @@ namespace User.IxteNia
                 for (int i = 0; i < n && slot < 0; i++) if (!_bars[i].Up) slot = i;
                 if (slot < 0) return false;
                 var b = _bars[slot];
-                var fit = b.Link;
-                b.Link = probe; b.Id = id; fit.Close();
+                var oldLink = b.Link;
+                b.Link = probe; b.Id = id; oldLink.Close();
                 b.ConfigDirty = true; b.SentScene = -1; b.SentSmooth = -1; b.Sending = false;
                 b.FpsT0 = Environment.TickCount; b.Frames = 0;
                 b.Status = "Conectado em " + b.Label;

@@ -81,7 +81,7 @@ namespace User.IxteNia
             int n = Math.Min(b.Length, OErrMax);
             _v.WriteArray(OErr, b, 0, n);
             _v.Write(OErrLen, n);
-            _v.Write(OStatus, n > 0 ? StatusError : 0);
+            _v.Write(OStatus, n > 0 ? StatusError : StatusOk);
         }
 
         public void WriteZones(byte[] rgb, int zones, float ms)
