@@ -37,7 +37,7 @@ namespace User.IxteNia
         private int? _hoverLamp, _hoverLogo; // override de cor para a prévia (passar o mouse)
         private readonly LampAnimPreview _anim = new LampAnimPreview();
         private readonly Stopwatch _clock = Stopwatch.StartNew();
-        private readonly int[] _frame = new int[38]; // 30 ou 38 LEDs
+        private readonly int[] _frame = new int[DiscRing.Leds]; // 30 ou 38 LEDs
         private double _lastMs;
         private int _animLogo;
         private bool _animDrawn;
@@ -212,7 +212,7 @@ namespace User.IxteNia
             SetMode(L.LampOnly ? 1 : (L.GameOnly ? 2 : 0));
             var page = new StackPanel();
             page.Children.Add(tiles);
-            int units = Math.Max(1, Math.Min(4, S.LampUnits));
+            int units = Math.Max(1, Math.Min(DeviceManager.MaxLamps, S.LampUnits));
             var units_ = Group("Quantos Glow Disc você tem", new Segmented(new[] { "1", "2", "3", "4" }, units - 1, delegate (int i) { S.LampUnits = i + 1; _unitsShown = -1; RefreshLive(); }),
                 "Todos mostram o mesmo efeito de freio. Cor, brilho, logo e modo são de cada disco: escolha qual ajustar no alto, à esquerda. Cada um conecta pelo cabo ou pelo próprio Bluetooth.");
             units_.Margin = new Thickness(0, 18, 0, 0);
@@ -275,7 +275,7 @@ namespace User.IxteNia
             logoCol.Margin = new Thickness(0, 16, 0, 20);
             page.Children.Add(logoCol);
             page.Children.Add(Group("Brilho da logo", Bar(1, 100, L.LogoBrightness, delegate (double v) { return ((int)v) + "%"; }, delegate (double v) { L.LogoBrightness = (int)v; }), null));
-            var logoAnim = Group("Logo fora do jogo", new Segmented(new[] { "Fixo", "Acompanha o disco", "Batimento", "Arco-íris" }, A(6), delegate (int i) { SetA(6, i); }),
+            var logoAnim = Group("Logo fora do jogo", new Segmented(new[] { "Fixo", "Acompanha o disco", "Batimento", "Arco-íris" }, A(LampAnim.Logo), delegate (int i) { SetA(LampAnim.Logo, i); }),
                 "Efeito da logo enquanto o disco é abajur (precisa do firmware 1.6.0).");
             logoAnim.Margin = new Thickness(0, 20, 0, 0);
             page.Children.Add(logoAnim);
@@ -284,8 +284,8 @@ namespace User.IxteNia
 
         private int A(int index) { return LampAnim.Get(L.Anim, index); }
         private void SetA(int index, int value) { L.Anim = LampAnim.Set(L.Anim, index, value); }
-        private bool FlagA(int flag) { return (A(7) & flag) != 0; }
-        private void SetFlagA(int flag, bool on) { int f = A(7); SetA(7, on ? f | flag : f & ~flag); }
+        private bool FlagA(int flag) { return (A(LampAnim.Flags) & flag) != 0; }
+        private void SetFlagA(int flag, bool on) { int f = A(LampAnim.Flags); SetA(LampAnim.Flags, on ? f | flag : f & ~flag); }
 
         private UIElement PaneAnimacao()
         {
@@ -312,7 +312,7 @@ namespace User.IxteNia
         private UIElement PaneExtras()
         {
             var page = new StackPanel();
-            var start = SwitchRow("Largada quando o jogo abre", "Cinco luzes vermelhas acendem uma a uma e apagam juntas antes do disco virar freio.", FlagA(1), delegate (bool v) { SetFlagA(1, v); });
+            var start = SwitchRow("Largada quando o jogo abre", "Cinco luzes vermelhas acendem uma a uma e apagam juntas antes do disco virar freio.", FlagA(LampAnim.FlagStart), delegate (bool v) { SetFlagA(LampAnim.FlagStart, v); });
             start.Margin = new Thickness(0, 16, 0, 0);
             page.Children.Add(start);
             var testStart = FlatButton("Testar a largada", delegate { _plugin.TestStartLights(); });
@@ -320,29 +320,28 @@ namespace User.IxteNia
             testStart.Margin = new Thickness(0, 6, 0, 0);
             page.Children.Add(testStart);
             var rotBox = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
-            Slider rotBar;
-            var rotBarEl = Bar(1, 60, A(8), delegate (double v) { return ((int)v) + " min"; }, delegate (double v) { SetA(8, (int)v); }, out rotBar);
-            rotBarEl.Visibility = FlagA(2) ? Visibility.Visible : Visibility.Collapsed;
-            rotBox.Children.Add(SwitchRow("Rodízio", "Troca sozinho entre as animações (menos a cor fixa).", FlagA(2), delegate (bool v)
+            var rotBarEl = Bar(1, 60, A(LampAnim.Rotate), delegate (double v) { return ((int)v) + " min"; }, delegate (double v) { SetA(LampAnim.Rotate, (int)v); });
+            rotBarEl.Visibility = FlagA(LampAnim.FlagRotate) ? Visibility.Visible : Visibility.Collapsed;
+            rotBox.Children.Add(SwitchRow("Rodízio", "Troca sozinho entre as animações (menos a cor fixa).", FlagA(LampAnim.FlagRotate), delegate (bool v)
             {
-                SetFlagA(2, v);
+                SetFlagA(LampAnim.FlagRotate, v);
                 rotBarEl.Visibility = v ? Visibility.Visible : Visibility.Collapsed;
             }));
             rotBox.Children.Add(rotBarEl);
             page.Children.Add(rotBox);
-            var sleep = Group("Timer para dormir", Bar(0, 240, A(9), delegate (double v)
+            var sleep = Group("Timer para dormir", Bar(0, 240, A(LampAnim.Sleep), delegate (double v)
             {
                 return (int)v == 0 ? "Desligado" : ((int)v < 60 ? ((int)v) + " min" : ((int)v / 60) + " h " + ((int)v % 60 > 0 ? ((int)v % 60) + " min" : ""));
-            }, delegate (double v) { SetA(9, (int)v); }),
+            }, delegate (double v) { SetA(LampAnim.Sleep, (int)v); }),
                 "Fora do jogo, depois desse tempo o abajur apaga devagar em 1 minuto. Volta quando o jogo abrir, ao mexer no painel ou ao religar.");
             sleep.Margin = new Thickness(0, 16, 0, 0);
             page.Children.Add(sleep);
             var ownBright = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
-            var obBarEl = Bar(1, 100, Math.Max(1, (int)Math.Round(A(10) * 100.0 / 255.0)), delegate (double v) { return ((int)v) + "%"; }, delegate (double v) { SetA(10, (int)Math.Round(v * 255.0 / 100.0)); });
-            obBarEl.Visibility = FlagA(4) ? Visibility.Visible : Visibility.Collapsed;
-            ownBright.Children.Add(SwitchRow("Brilho próprio do abajur", "Separado do brilho do disco no jogo (por exemplo, mais fraco à noite).", FlagA(4), delegate (bool v)
+            var obBarEl = Bar(1, 100, Math.Max(1, (int)Math.Round(A(LampAnim.LampBright) * 100.0 / 255.0)), delegate (double v) { return ((int)v) + "%"; }, delegate (double v) { SetA(LampAnim.LampBright, (int)Math.Round(v * 255.0 / 100.0)); });
+            obBarEl.Visibility = FlagA(LampAnim.FlagOwnBright) ? Visibility.Visible : Visibility.Collapsed;
+            ownBright.Children.Add(SwitchRow("Brilho próprio do abajur", "Separado do brilho do disco no jogo (por exemplo, mais fraco à noite).", FlagA(LampAnim.FlagOwnBright), delegate (bool v)
             {
-                SetFlagA(4, v);
+                SetFlagA(LampAnim.FlagOwnBright, v);
                 obBarEl.Visibility = v ? Visibility.Visible : Visibility.Collapsed;
             }));
             ownBright.Children.Add(obBarEl);
@@ -352,12 +351,12 @@ namespace User.IxteNia
 
         private void BuildAnimParams()
         {
-            int kind = A(0);
+            int kind = A(LampAnim.Kind);
             _animChips.Children.Clear();
             foreach (int k in LampAnim.Shown)
             {
                 int kk = k;
-                _animChips.Children.Add(Chip(LampAnim.KindNames[k], k == kind, delegate { SetA(0, kk); BuildAnimParams(); }));
+                _animChips.Children.Add(Chip(LampAnim.KindNames[k], k == kind, delegate { SetA(LampAnim.Kind, kk); BuildAnimParams(); }));
             }
             _animDesc.Text = KindDesc[kind];
             _animParams.Children.Clear();
@@ -372,32 +371,32 @@ namespace User.IxteNia
             Func<double, string> mult = delegate (double v) { return (v / 50.0).ToString("0.0") + "×"; };
             switch (kind)
             {
-                case 3:
-                    add("Velocidade do giro", Bar(1, 255, A(1), delegate (double v) { return Math.Round(v * 60.0 / 256.0) + " rpm"; }, delegate (double v) { SetA(1, (int)v); }),
+                case LampAnim.Spin:
+                    add("Velocidade do giro", Bar(1, 255, A(LampAnim.Speed), delegate (double v) { return Math.Round(v * 60.0 / 256.0) + " rpm"; }, delegate (double v) { SetA(LampAnim.Speed, (int)v); }),
                         "Voltas por minuto do ponto em volta do disco.");
-                    add("Pontos girando", new Segmented(new[] { "1", "2", "3", "4" }, A(11) - 1, delegate (int i) { SetA(11, i + 1); }), null);
-                    add("Cor da frente", SpinColorPicker(12), null);
-                    add("Cor do fim do rastro", SpinColorPicker(15), "Padrão: frente amarela e rastro vermelho.");
+                    add("Pontos girando", new Segmented(new[] { "1", "2", "3", "4" }, A(LampAnim.Dots) - 1, delegate (int i) { SetA(LampAnim.Dots, i + 1); }), null);
+                    add("Cor da frente", SpinColorPicker(LampAnim.SpinA), null);
+                    add("Cor do fim do rastro", SpinColorPicker(LampAnim.SpinB), "Padrão: frente amarela e rastro vermelho.");
                     break;
-                case 1:
-                    add("Tempo para esquentar", Bar(0.2, 4, A(1) * 16 / 1000.0, delegate (double v) { return v.ToString("0.0") + " s"; }, delegate (double v) { SetA(1, (int)Math.Round(v * 1000 / 16.0)); }),
+                case LampAnim.Brake:
+                    add("Tempo para esquentar", Bar(0.2, 4, A(LampAnim.Speed) * 16 / 1000.0, delegate (double v) { return v.ToString("0.0") + " s"; }, delegate (double v) { SetA(LampAnim.Speed, (int)Math.Round(v * 1000 / 16.0)); }),
                         "Quanto tempo a freada leva para chegar ao tom mais quente.");
-                    add("Intervalo entre freadas", Bar(1, 60, A(3), delegate (double v) { return ((int)v) + " s"; }, delegate (double v) { SetA(3, (int)v); }), null);
-                    add("Força da freada", Bar(15, 100, pct(2), percent, delegate (double v) { SetA(2, (int)Math.Round(v * 255.0 / 100.0)); }), null);
-                    add("Tempo para esfriar", Bar(0.3, 8, A(4) / 10.0, delegate (double v) { return v.ToString("0.0") + " s"; }, delegate (double v) { SetA(4, (int)Math.Round(v * 10)); }), null);
-                    add("Variação", Bar(0, 100, pct(5), percent, delegate (double v) { SetA(5, (int)Math.Round(v * 255.0 / 100.0)); }),
+                    add("Intervalo entre freadas", Bar(1, 60, A(LampAnim.Interval), delegate (double v) { return ((int)v) + " s"; }, delegate (double v) { SetA(LampAnim.Interval, (int)v); }), null);
+                    add("Força da freada", Bar(15, 100, pct(LampAnim.Strength), percent, delegate (double v) { SetA(LampAnim.Strength, (int)Math.Round(v * 255.0 / 100.0)); }), null);
+                    add("Tempo para esfriar", Bar(0.3, 8, A(LampAnim.Cool) / 10.0, delegate (double v) { return v.ToString("0.0") + " s"; }, delegate (double v) { SetA(LampAnim.Cool, (int)Math.Round(v * 10)); }), null);
+                    add("Variação", Bar(0, 100, pct(LampAnim.Var), percent, delegate (double v) { SetA(LampAnim.Var, (int)Math.Round(v * 255.0 / 100.0)); }),
                         "0% = todas as freadas iguais. Mais alto = força e intervalo mudam a cada freada.");
                     break;
-                case 4:
-                    add("Velocidade", Bar(1, 255, A(1), mult, delegate (double v) { SetA(1, (int)v); }), "Mais alto = as brasas apagam mais rápido.");
-                    add("Faíscas", Bar(0, 100, pct(2), percent, delegate (double v) { SetA(2, (int)Math.Round(v * 255.0 / 100.0)); }), null);
+                case LampAnim.Ember:
+                    add("Velocidade", Bar(1, 255, A(LampAnim.Speed), mult, delegate (double v) { SetA(LampAnim.Speed, (int)v); }), "Mais alto = as brasas apagam mais rápido.");
+                    add("Faíscas", Bar(0, 100, pct(LampAnim.Strength), percent, delegate (double v) { SetA(LampAnim.Strength, (int)Math.Round(v * 255.0 / 100.0)); }), null);
                     break;
-                case 5:
-                    add("Velocidade", Bar(1, 255, A(1), mult, delegate (double v) { SetA(1, (int)v); }), null);
+                case LampAnim.Temper:
+                    add("Velocidade", Bar(1, 255, A(LampAnim.Speed), mult, delegate (double v) { SetA(LampAnim.Speed, (int)v); }), null);
                     break;
-                case 6:
-                    add("Velocidade", Bar(1, 255, A(1), mult, delegate (double v) { SetA(1, (int)v); }), null);
-                    add("Profundidade", Bar(10, 100, pct(2), percent, delegate (double v) { SetA(2, (int)Math.Round(v * 255.0 / 100.0)); }),
+                case LampAnim.Breathe:
+                    add("Velocidade", Bar(1, 255, A(LampAnim.Speed), mult, delegate (double v) { SetA(LampAnim.Speed, (int)v); }), null);
+                    add("Profundidade", Bar(10, 100, pct(LampAnim.Strength), percent, delegate (double v) { SetA(LampAnim.Strength, (int)Math.Round(v * 255.0 / 100.0)); }),
                         "Quanto a luz diminui no fim de cada respiração.");
                     break;
                 default:
@@ -409,9 +408,8 @@ namespace User.IxteNia
         private FrameworkElement SpinColorPicker(int index)
         {
             int cur = (A(index) << 16) | (A(index + 1) << 8) | A(index + 2);
-            var picker = new ColorPicker(new[] { 0xFFA000, 0xFF0000, 0xFF5A00, 0xFFFFFF, 0x005AFF, 0x00BEFF, 0xA000FF, 0x00FF00 }, cur, delegate { },
+            return new ColorPicker(new[] { 0xFFA000, 0xFF0000, 0xFF5A00, 0xFFFFFF, 0x005AFF, 0x00BEFF, 0xA000FF, 0x00FF00 }, cur, delegate { },
                 delegate (int c) { SetA(index, (c >> 16) & 0xFF); SetA(index + 1, (c >> 8) & 0xFF); SetA(index + 2, c & 0xFF); });
-            return picker;
         }
 
         private void RefreshAnimFw()
@@ -569,17 +567,16 @@ namespace User.IxteNia
             }
             else
             {
-                TimeSpan el = _clock.Elapsed;
-                double ms = el.TotalMilliseconds;
+                double ms = _clock.Elapsed.TotalMilliseconds;
                 double dt = Math.Min(200, ms - _lastMs);
                 _lastMs = ms;
                 int src = _hoverLamp ?? Pack(L.LampR, L.LampG, L.LampB);
                 int logoBase = L.LogoEnabled ? Scale(_hoverLogo ?? Pack(L.LogoR, L.LogoG, L.LogoB), L.LogoBrightness / 100.0) : 0;
-                int kind = LampAnim.Get(L.Anim, 0);
+                int kind = LampAnim.Get(L.Anim, LampAnim.Kind);
                 _animLogo = _anim.Frame(L.Anim, src, logoBase, (int)Math.Round(br * 255.0), dt, _frame);
                 _ring.Paint(_frame);
                 _animDrawn = true;
-                caption = _hoverLamp != null ? "Prévia · clique para escolher" : ((L.LampOnly ? "Só abajur · " : "Fora do jogo · ") + LampAnim.KindNames[kind] + ((kind == 1 || kind == 2 || kind == 3) && _anim.Heat > 60 ? " · freando" : ""));
+                caption = _hoverLamp != null ? "Prévia · clique para escolher" : ((L.LampOnly ? "Só abajur · " : "Fora do jogo · ") + LampAnim.KindNames[kind] + ((kind == LampAnim.Brake || kind == LampAnim.Lap || kind == LampAnim.Spin) && _anim.Heat > 60 ? " · freando" : ""));
                 staticColor = -1;
             }
             if (staticColor >= 0)
@@ -592,7 +589,7 @@ namespace User.IxteNia
             if (_animDrawn && _hoverLogo == null) logoColor = _animLogo;
             if (L.GameOnly && !L.LampOnly && !L.GameOnlyLogo && !_plugin.DiscGameView && _hoverLamp == null && _hoverLogo == null)
                 logoColor = 0; // logo só aparece com o freio real ou com a tecla do teste
-            Brush logoBrush = logoColor == 0 ? (Brush)Frozen(C(42, 42, 50)) : Rgb(logoColor);
+            Brush logoBrush = logoColor == 0 ? Frozen(C(42, 42, 50)) : Rgb(logoColor);
             foreach (Ellipse el in _logoDots) el.Fill = logoBrush;
             _logoText.Foreground = logoBrush;
             _cap.Text = caption;
