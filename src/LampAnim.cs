@@ -53,7 +53,7 @@ namespace User.IxteNia
             var d = Raw(Default);
             for (int i = 0; i < Count; i++)
                 if (b[i] < Min[i] || b[i] > Max[i]) b[i] = d[i];
-            if (b[Kind] == 2) b[Kind] = Brake;
+            if (b[Kind] == Lap) b[Kind] = Brake;
             return Hex(b);
         }
 
@@ -145,9 +145,9 @@ namespace User.IxteNia
                 case LampAnim.Spin:
                     double sp = c[LampAnim.Speed];
                     _spin = (_spin + n * sp * dtMs / 1000 / 256) % n;
-                    int acctS = (c[12] << 16) | (c[13] << 8) | c[14];
-                    int accoS = (c[15] << 16) | (c[16] << 8) | c[17];
-                    int dimS = Ui.Scale(accoS, eff * 0x12 / 255 / 255.0);
+                    int accentA = (c[LampAnim.SpinA] << 16) | (c[LampAnim.SpinA + 1] << 8) | c[LampAnim.SpinA + 2];
+                    int accentB = (c[LampAnim.SpinB] << 16) | (c[LampAnim.SpinB + 1] << 8) | c[LampAnim.SpinB + 2];
+                    int dimS = Ui.Scale(accentB, eff * 0x12 / 255 / 255.0);
                     for (int i = 0; i < n; i++) leds[i] = dimS;
                     int arms = c[LampAnim.Dots];
                     int trail = Math.Max(3, Math.Min(12, n / arms / 2));
@@ -158,7 +158,7 @@ namespace User.IxteNia
                         {
                             int i = ((head - t) % n + n) % n;
                             int f = t * 255 / (trail - 1);
-                            int px0 = Ui.Scale(Blend(acctS, accoS, f),
+                            int px0 = Ui.Scale(Blend(accentA, accentB, f),
                                 eff * (255 - f * 220 / 255) / 255.0 / 255);
                             if (Sum(px0) > Sum(leds[i])) leds[i] = px0;
                         }
