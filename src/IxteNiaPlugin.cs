@@ -1291,13 +1291,13 @@ namespace User.IxteNia
             if (FirmwareUpdating) return;
             if (!IsConnected) { LampFirmwareStatus = "Conecte o Glow Disc pelo cabo USB antes de atualizar."; return; }
 
-            string embedded = FirmwareUpdater.EmbeddedVersion("glowdisc-versao.txt");
+            string embedded = FirmwareUpdater.EmbeddedVersion(FirmwareUpdater.LampVersionFile);
             var onUsb = new System.Collections.Generic.List<DeviceLink>();
             foreach (DeviceLink l in _devices.Lamps)
                 if (OnUsb(l) && (embedded.Length == 0 || VersionLess(l.FirmwareVersion ?? "", embedded))) onUsb.Add(l);
             if (onUsb.Count == 0) { LampFirmwareStatus = "O Glow Disc está no Bluetooth: ligue o cabo USB no computador para atualizar."; return; }
             string why;
-            if (!FirmwareUpdater.IsAvailable("glowdisc.hex", out why)) { LampFirmwareStatus = "Atualizador indisponível: " + why; return; }
+            if (!FirmwareUpdater.IsAvailable(FirmwareUpdater.LampHex, out why)) { LampFirmwareStatus = "Atualizador indisponível: " + why; return; }
             var ports = new System.Collections.Generic.List<string>();
             foreach (DeviceLink l in onUsb) ports.Add(l.PortName);
             int baud = Settings.FirmwareBaud;
@@ -1315,7 +1315,7 @@ namespace User.IxteNia
                     {
                         string prefix = ports.Count > 1 ? "Glow Disc " + (i + 1) + " de " + ports.Count + ": " : "";
                         LampFirmwareStatus = prefix + "gravando em " + ports[i] + "…";
-                        FirmwareUpdater.Update(ports[i], baud, msg => LampFirmwareStatus = prefix + msg, "glowdisc.hex");
+                        FirmwareUpdater.Update(ports[i], baud, msg => LampFirmwareStatus = prefix + msg, FirmwareUpdater.LampHex);
                     }
                     // Depois de gravar, as configuracoes do computador voltam para a placa.
                     foreach (LampChannel ch in Channels()) ch.PushAfterUpdate = true;
@@ -1344,7 +1344,7 @@ namespace User.IxteNia
             if (!Ambi.LinkUp) { AmbiFirmwareStatus = "Conecte a barra do Horizon pelo cabo USB antes de atualizar."; return; }
             if (!Ambi.LinkViaUsb) { AmbiFirmwareStatus = "A barra está no Bluetooth: ligue o cabo USB no computador para atualizar."; return; }
             string why;
-            if (!FirmwareUpdater.IsAvailable("horizon.hex", out why)) { AmbiFirmwareStatus = "Atualizador indisponível: " + why; return; }
+            if (!FirmwareUpdater.IsAvailable(FirmwareUpdater.AmbiHex, out why)) { AmbiFirmwareStatus = "Atualizador indisponível: " + why; return; }
             string port = Ambi.LinkPort;
             int baud = Settings.FirmwareBaud;
             IFlagHub hub = IFlags;
@@ -1361,7 +1361,7 @@ namespace User.IxteNia
                 try
                 {
                     AmbiFirmwareStatus = "Gravando em " + port + "…";
-                    FirmwareUpdater.Update(port, baud, msg => AmbiFirmwareStatus = msg, "horizon.hex");
+                    FirmwareUpdater.Update(port, baud, msg => AmbiFirmwareStatus = msg, FirmwareUpdater.AmbiHex);
                     AmbiFirmwareStatus = "Firmware gravado. Reconectando…";
                 }
                 catch (Exception ex) { AmbiFirmwareStatus = "ERRO: " + ex.Message; }

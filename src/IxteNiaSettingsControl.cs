@@ -676,11 +676,11 @@ namespace User.IxteNia
             string version = typeof(IxteNiaPlugin).Assembly.GetName().Version.ToString(3);
             _verLine.Text = "Plugin " + version;
             bool busy = _plugin.FirmwareUpdating;
-            _fwLamp.Show(S.ShowLampTab, "Glow Disc", FirmwareUpdater.EmbeddedVersion("glowdisc-versao.txt"),
+            _fwLamp.Show(S.ShowLampTab, "Glow Disc", FirmwareUpdater.EmbeddedVersion(FirmwareUpdater.LampVersionFile),
                 _plugin.LampFirmwareVersion, _plugin.IsConnected, _plugin.LampOnUsb, busy, _plugin.LampFirmwareStatus);
             _fwIFlag.Show(S.ShowIFlagTab, "Race Control", FirmwareUpdater.EmbeddedVersion(),
                 _plugin.IFlagFirmwareVersion, _plugin.IFlagConnected, true, busy, _plugin.FirmwareUpdateStatus);
-            _fwAmbi.Show(S.ShowAmbiTab, "Horizon", FirmwareUpdater.EmbeddedVersion("horizon-versao.txt"),
+            _fwAmbi.Show(S.ShowAmbiTab, "Horizon", FirmwareUpdater.EmbeddedVersion(FirmwareUpdater.AmbiVersionFile),
                 ambi.FirmwareVersion, ambi.LinkUp, ambi.LinkViaUsb, busy, _plugin.AmbiFirmwareStatus);
         }
 
