@@ -158,8 +158,7 @@ namespace User.IxteNia {
 
         private void OnValue(GattCharacteristic sender, GattValueChangedEventArgs args) {
             try {
-                var data = args.CharacteristicValue.ToArray();
-                foreach (var b in data) _rx.TryAdd(b);
+                foreach (var b in args.CharacteristicValue.ToArray()) _rx.TryAdd(b);
             } catch { }
         }
 

@@ -404,16 +404,16 @@ namespace User.IxteNia
                     port.DiscardInBuffer();
 
                     int win = cand.Transport == PortTransport.BluetoothLE ? BleProbeWindowMs : cand.Transport == PortTransport.Bluetooth ? ProbeWindowFor(cand) : UsbProbeWindowMs;
-                    DeviceIdentity id2 = Probe(port, win);
+                    DeviceIdentity identity = Probe(port, win);
 
                     // Record every device of this kind that answered on this port.
-                    if (id2 != null && id2.Matches(_kind) && _seen != null)
+                    if (identity != null && identity.Matches(_kind) && _seen != null)
                     {
-                        try { _seen(cand.Name, id2); } catch { }
+                        try { _seen(cand.Name, identity); } catch { }
                     }
 
                     // A device of this kind that is not accepted (another device's id) owns this port: leave it alone.
-                    if (id2 != null && id2.Matches(_kind) && _accept != null && !_accept(id2))
+                    if (identity != null && identity.Matches(_kind) && _accept != null && !_accept(identity))
                     {
                         SetStatus("em " + cand.Name + " respondeu o Glow Disc de outro numero (ou ja conectado): deixando de lado");
                         MarkForeign(cand.Name, ForeignPortSeconds);
@@ -421,14 +421,14 @@ namespace User.IxteNia
                     }
 
                     // Only a board with the matching product id is kept open.
-                    if (id2 != null && id2.Matches(_kind))
+                    if (identity != null && identity.Matches(_kind))
                     {
                         lock (_sync)
                         {
                             if (gen != _generation) return false; // someone ran Reconnect while we were probing
                             _port = port;
                             _portName = cand.Name;
-                            _identity = id2;
+                            _identity = identity;
                             _nextReconnect = DateTime.MinValue;
                             _badPorts.Remove(cand.Name);
                             _failCount.Remove(cand.Name);
@@ -436,15 +436,15 @@ namespace User.IxteNia
                         }
                         lock (BusySync) { ConnectedPorts.Add(cand.Name); }
                         Ports.NoteProduct(cand.Name, _kind);
-                        SetStatus("conectado em " + cand.Name + " (FW " + id2.Firmware + ")");
+                        SetStatus("conectado em " + cand.Name + " (FW " + identity.Firmware + ")");
                         return true;
                     }
 
-                    if (id2 != null)
+                    if (identity != null)
                     {
-                        SetStatus("outro aparelho em " + cand.Name + " (" + id2.Product + ")");
+                        SetStatus("outro aparelho em " + cand.Name + " (" + identity.Product + ")");
                         // A recognized product is recorded against its own kind, so the link for that kind finds the port already known.
-                        var other = id2.KindOf();
+                        var other = identity.KindOf();
                         if (other != null) Ports.NoteProduct(cand.Name, other.Value);
                         MarkForeign(cand.Name, other != null ? ForeignPortSeconds : ForeignUnknownSeconds);
                         return false; // a different board owns this port: no other baud is tried
